@@ -42,13 +42,13 @@ namespace DefJamIconLauncher
                         if (volume + SectorSize > image.Length)
                             continue;
                         DiscImport disc = new DiscImport(image, start);
-                        byte[] magic = disc.Read(volume, SectorSize);
-                        if (Encoding.ASCII.GetString(magic, 0, Magic.Length) != Magic)
+                        byte[] header = disc.Read(volume, SectorSize);
+                        if (Encoding.ASCII.GetString(header, 0, Magic.Length) != Magic)
                             continue;
                         // The root directory's sector and byte size follow the magic text in the
                         // volume header.
-                        uint sector = BitConverter.ToUInt32(magic, 20);
-                        uint length = BitConverter.ToUInt32(magic, 24);
+                        uint sector = BitConverter.ToUInt32(header, 20);
+                        uint length = BitConverter.ToUInt32(header, 24);
                         List<DiscFile> files = new List<DiscFile>();
                         disc.ScanDirectory(sector, length, "", 0, files);
                         DiscFile executable = files.Find(delegate(DiscFile file) { return file.Name.Equals("default.xex", StringComparison.OrdinalIgnoreCase); });
@@ -139,7 +139,7 @@ namespace DefJamIconLauncher
                 if (name == "." || name == ".." || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.EndsWith(".") || name.EndsWith(" "))
                     throw new InvalidDataException("Unsafe filename in disc image.");
                 string path = Path.Combine(prefix, name);
-                if ((table[entry + 12] & 16) != 0)
+                if (((FileAttributes)table[entry + 12] & FileAttributes.Directory) != 0)
                 {
                     // $SystemUpdate is skipped only at the root, so a folder with that name deeper
                     // down is still imported.
