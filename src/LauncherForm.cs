@@ -176,8 +176,8 @@ namespace DefJamIconLauncher {
         });
         // The form cannot be closed while extraction is writing into assets. The handler is always
         // removed in finally.
-        FormClosingEventHandler blockClosing = (closing_sender, closing_event) => {
-          closing_event.Cancel = true;
+        FormClosingEventHandler blockClosing = (sender, closing) => {
+          closing.Cancel = true;
         };
         FormClosing += blockClosing;
         try {
@@ -270,8 +270,8 @@ namespace DefJamIconLauncher {
             // status line and a message box.
             throw new FileNotFoundException("The game build could not be found.", start.FileName);
           }
-          string assets = Path.Combine(projectRoot, "assets", "default.xex");
-          if (!File.Exists(assets)) {
+          string defaultXex = Path.Combine(projectRoot, "assets", "default.xex");
+          if (!File.Exists(defaultXex)) {
             throw new FileNotFoundException("Import your Def Jam: Icon disc to finish setup.");
           }
           // The process handle is released at once; the launcher neither waits for the game nor
