@@ -10,7 +10,7 @@ internal static class Program {
     Application.EnableVisualStyles();
     Application.SetCompatibleTextRenderingDefault(false);
     string projectRoot = AppDomain.CurrentDomain.BaseDirectory;
-    string settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Def Jam Icon Launcher", "Settings.xml");
+    string settingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Def Jam Icon Launcher", "Settings.xml");
     // The disc is imported without a window. The outcome text is written to args[3], and the exit
     // code reports success as 0 or failure as 1.
     if (args.Length == 4 && args[0] == "--import-disc") {
@@ -28,7 +28,7 @@ internal static class Program {
     if (args.Length == 2 && args[0] == "--verify") {
       string result = args[1];
       try {
-        using (LauncherForm verifier = new LauncherForm(projectRoot, settings)) {
+        using (LauncherForm verifier = new LauncherForm(projectRoot, settingsPath)) {
           ProcessStartInfo start = verifier.ReadSettings().GameStartInfo(projectRoot);
           // This check fails when the last fallback executable or default.xex is absent.
           if (!File.Exists(start.FileName) || !File.Exists(Path.Combine(projectRoot, "assets", "default.xex"))) {
@@ -50,7 +50,7 @@ internal static class Program {
         return 1;
       }
     }
-    Application.Run(new LauncherForm(projectRoot, settings));
+    Application.Run(new LauncherForm(projectRoot, settingsPath));
     return 0;
   }
 }
